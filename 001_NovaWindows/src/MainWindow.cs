@@ -159,7 +159,7 @@ public sealed class MainWindow:Form {
     public void ChooseFolder() => ChooseFolder(this);
 
     public void ChooseFolder(IWin32Window owner) {
-        using var dialog=new FolderBrowserDialog {Description="Choose where new downloads will be saved",UseDescriptionForTitle=true,SelectedPath=preferences.Folder,ShowNewFolderButton=true};
+        using var dialog=new FolderBrowserDialog {Description="Choose where new downloads will be saved",SelectedPath=preferences.Folder,ShowNewFolderButton=true};
         if(dialog.ShowDialog(owner)==DialogResult.OK) {
             preferences.Folder=dialog.SelectedPath;
             SetDestination();
@@ -392,6 +392,7 @@ public sealed class MainWindow:Form {
         foreach(var j in jobs.Where(j=>j.State is "Downloading" or "Queued").ToArray())Pause(j);
         await Task.WhenAll(tasks.Values.ToArray());
         Save();tray.Visible=false;tray.Dispose();
-        finishedClosing=true;Close();
+        // Mono ignores Close on a disabled form.
+        finishedClosing=true;Enabled=true;Close();
     }
 }

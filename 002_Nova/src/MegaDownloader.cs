@@ -269,7 +269,7 @@ public static class MegaService
         progress.Report(new TransferUpdate(Name: name, Size: Formats.Bytes(total), Detail: "Downloading encrypted file…"));
         try
         {
-            await using (var file = new FileStream(part, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
+            using (var file = new FileStream(part, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
             {
                 long offset = file.Length;
                 // A part longer than the file cannot belong to it, so the download restarts from
