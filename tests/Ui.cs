@@ -7,13 +7,19 @@ using System.Runtime.ExceptionServices;
 // Drives MainWindow as Program runs it: shown on an STA thread with a Windows Forms message loop.
 static class Ui
 {
-    // Storage (and the credential stand-in) write below XDG_DATA_HOME under Mono: a temporary folder.
+    // Storage and the stand-ins write below XDG_DATA_HOME under Mono: a temporary folder. The
+    // stand-ins in stubs/ come first on PATH, as the README's start command has them.
     public static readonly string Data = Path.Combine(Path.GetTempPath(), "nova-tests-" + Guid.NewGuid().ToString("N"));
-    static Ui() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
+    public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+    static Ui()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    }
 
     public static void Reset(params DownloadJob[] queue)
     {
-        if (Directory.Exists(Storage.Root)) Directory.Delete(Storage.Root, true);
+        if (Directory.Exists(Data)) Directory.Delete(Data, true);
         if (queue.Length > 0) Storage.Write("queue.json", queue.ToList());
     }
 
@@ -60,6 +66,7 @@ static class Ui
     public static T Find<T>(Control root, string? text = null) where T : Control => All(root).OfType<T>().First(c => text == null || c.Text == text);
     public static void Click(Control root, string text) => Find<Button>(root, text).PerformClick();
     public static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+    public static object? Property(object o, string name) => o.GetType().GetProperty(name)!.GetValue(o);
     // Column 0 of a grid row against the cell at column.
     public static Dictionary<string, string> Cells(Control root, int column) =>
         Find<DataGridView>(root).Rows.Cast<DataGridViewRow>().ToDictionary(r => $"{r.Cells[0].Value}", r => $"{r.Cells[column].Value}");

@@ -121,4 +121,21 @@ public class WindowTests
         });
         Assert.All(Saved(), j => Assert.Equal(("Paused", "Paused • partial file kept for resume"), (j.State, j.Detail)));
     }
+
+    [Fact]
+    public void ShowInFolderSelectsTheFileInExplorer()
+    {
+        Ui.Reset(Job("clip", "Completed"));
+        var file = Path.Combine(Ui.Data, "my clip.mp4");
+        File.WriteAllText(file, "");
+        Storage.Write("queue.json", new[] { Job("clip", "Completed") }.Select(j => { j.FilePath = file; return j; }).ToList());
+        Ui.Run(async w =>
+        {
+            Ui.Select(w, "clip");
+            Ui.Click(w, "Show in folder");
+            var log = Path.Combine(Ui.Data, "explorer.log");
+            await Ui.Until(() => File.Exists(log));
+            Assert.Equal("/select, " + file, File.ReadAllText(log).Trim());
+        });
+    }
 }
