@@ -125,7 +125,7 @@ public static class MegaService
 
     public static async Task<JsonElement> ApiAsync(object command, string? share, CancellationToken ct)
     {
-        var url = "https://g.api.mega.co.nz/cs?id=" + Random.Shared.Next(100000, 999999) +
+        var url = (Environment.GetEnvironmentVariable("NOVA_MEGA_API") ?? "https://g.api.mega.co.nz") + "/cs?id=" + Random.Shared.Next(100000, 999999) +
                   (share is null ? "" : "&n=" + Uri.EscapeDataString(share));
         using var response = await Http.PostAsJsonAsync(url, new object[] { command }, ct);
         response.EnsureSuccessStatusCode();
