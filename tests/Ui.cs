@@ -47,6 +47,9 @@ static class Ui
             {
                 try { await Until(() => Open("Activate Nova Pro") != null); Open("Activate Nova Pro")!.Close(); await Task.Delay(100); await body(window); }
                 catch (Exception e) { error = e; }
+                // A modal dialog left open would keep the window from closing.
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f != window).ToArray()) dialog.Close();
+                await Until(() => Application.OpenForms.Count == 1);
                 window.Close();
             };
             Application.Run(window);
@@ -57,10 +60,11 @@ static class Ui
     }
 
     public static Form? Open(string title) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title);
+    // Yields at least once, so a modal dialog that was just closed has ended its loop.
     public static async Task Until(Func<bool> done, int seconds = 20)
     {
-        for (var end = DateTime.Now.AddSeconds(seconds); !done(); await Task.Delay(50))
-            if (DateTime.Now > end) throw new TimeoutException();
+        var end = DateTime.Now.AddSeconds(seconds);
+        do { if (DateTime.Now > end) throw new TimeoutException(); await Task.Delay(50); } while (!done());
     }
     public static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
     public static T Find<T>(Control root, string? text = null) where T : Control => All(root).OfType<T>().First(c => text == null || c.Text == text);

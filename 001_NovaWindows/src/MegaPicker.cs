@@ -100,6 +100,9 @@ public sealed class MegaPicker : Form
         // A checkbox cell stays dirty until focus leaves it; committing at once raises
         // CellValueChanged on each click, keeping selection and footer in step.
         grid.CurrentCellDirtyStateChanged += (_, _) => { if (grid.IsCurrentCellDirty) grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
+        // Mono never raises CurrentCellDirtyStateChanged for a checkbox; ending the edit after the
+        // click commits the tick there too.
+        grid.CellContentClick += (_, e) => { if (e.ColumnIndex == 0) grid.EndEdit(); };
         grid.CellValueChanged += (_, e) =>
         {
             // Header clicks give RowIndex -1, and only column 0 holds the checkbox.
