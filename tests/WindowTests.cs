@@ -25,7 +25,7 @@ public class WindowTests
             var box = Ui.Field<TextBox>(w, "urls");
             box.Text = "https://a.example/v1 junk\nftp://b.example/x https://b.example/v2";
             Ui.Click(w, "Download / Fetch folder");
-            Assert.Equal(["https://b.example/v2", "https://a.example/v1"], Saved().Select(j => j.Url).Reverse());
+            Assert.Equal(["https://a.example/v1", "https://b.example/v2"], Saved().Select(j => j.Url));
             Assert.All(Saved(), j => Assert.Equal("Queued", j.State));
             box.Text = "no link here";
             Ui.Click(w, "Download / Fetch folder");
