@@ -4,6 +4,7 @@
 // over https on the default port) with the certificate that setup.sh makes, and prints the folder
 // link and a public link for each file.
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 
@@ -11,7 +12,7 @@ if (args.Length < 1 || !Directory.Exists(args[0])) { Console.Error.WriteLine("Us
 var share = new Share(Path.GetFullPath(args[0]));
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.ClearProviders();
-builder.WebHost.ConfigureKestrel(k => k.ListenLocalhost(443, o => o.UseHttps(X509Certificate2Pem())));
+builder.WebHost.ConfigureKestrel(k => k.ListenLocalhost(443, o => o.UseHttps(Certificate())));
 var app = builder.Build();
 
 // One command a request, as MegaService sends it; the answer is a one-element array, or MEGA's
@@ -43,13 +44,13 @@ foreach (var node in share.Nodes.Where(x => x.File != null))
 app.WaitForShutdown();
 return 0;
 
-static System.Security.Cryptography.X509Certificates.X509Certificate2 X509Certificate2Pem()
+static X509Certificate2 Certificate()
 {
     var pem = Path.Combine(AppContext.BaseDirectory, "localhost.pem");
     if (!File.Exists(pem)) throw new Exception("No certificate: run stubs/MegaApi/setup.sh, then build again.");
     // Exported and read back, since Kestrel on Linux wants a certificate whose key is not ephemeral.
-    using var c = System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPemFile(pem, Path.ChangeExtension(pem, ".key"));
-    return System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(c.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pkcs12), null);
+    using var c = X509Certificate2.CreateFromPemFile(pem, Path.ChangeExtension(pem, ".key"));
+    return X509CertificateLoader.LoadPkcs12(c.Export(X509ContentType.Pkcs12), null);
 }
 
 sealed class Share
