@@ -59,6 +59,8 @@ static class Ui
         if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 
+    public static void Run(Action<MainWindow> body) => Run(w => { body(w); return Task.CompletedTask; });
+
     public static Form? Open(string title) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title);
     // Yields at least once, so a modal dialog that was just closed has ended its loop.
     public static async Task Until(Func<bool> done, int seconds = 20)

@@ -3,16 +3,20 @@ public class WindowTests
     static DownloadJob Job(string name, string state, int age = 0) => new() { Name = name, Url = "https://example.com/" + name, State = state, Created = DateTime.UtcNow.AddMinutes(-age) };
     static string Notice(MainWindow w) => Ui.Field<Label>(w, "notice").Text;
     static List<DownloadJob> Saved() => Storage.Read<List<DownloadJob>>("queue.json")!;
+    static void Add(MainWindow w, string links)
+    {
+        Ui.Field<TextBox>(w, "urls").Text = links;
+        Ui.Click(w, "Download / Fetch folder");
+    }
 
     [Fact]
     public void StartBringsBackUnfinishedJobsPaused()
     {
         Ui.Reset(Job("run", "Downloading"), Job("wait", "Queued"), Job("done", "Completed"));
-        Ui.Run(async w =>
+        Ui.Run(w =>
         {
             Assert.Equal(new Dictionary<string, string> { ["run"] = "Paused", ["wait"] = "Paused", ["done"] = "Completed" }, Ui.Cells(w, 2));
             Assert.Equal("Ready to resume", Ui.Cells(w, 7)["wait"]);
-            await Task.CompletedTask;
         });
     }
 
@@ -20,20 +24,15 @@ public class WindowTests
     public void AddLinksQueuesEachLinkOnce()
     {
         Ui.Reset();
-        Ui.Run(async w =>
+        Ui.Run(w =>
         {
-            var box = Ui.Field<TextBox>(w, "urls");
-            box.Text = "https://a.example/v1 junk\nftp://b.example/x https://b.example/v2";
-            Ui.Click(w, "Download / Fetch folder");
+            Add(w, "https://a.example/v1 junk\nftp://b.example/x https://b.example/v2");
             Assert.Equal(["https://a.example/v1", "https://b.example/v2"], Saved().Select(j => j.Url));
             Assert.All(Saved(), j => Assert.Equal("Queued", j.State));
-            box.Text = "no link here";
-            Ui.Click(w, "Download / Fetch folder");
+            Add(w, "no link here");
             Assert.Equal("Paste a complete http:// or https:// link.", Notice(w));
-            box.Text = "https://a.example/v1";
-            Ui.Click(w, "Download / Fetch folder");
+            Add(w, "https://a.example/v1");
             Assert.Equal(2, Saved().Count);
-            await Task.CompletedTask;
         });
     }
 
@@ -43,8 +42,7 @@ public class WindowTests
         Ui.Reset();
         Ui.Run(async w =>
         {
-            Ui.Field<TextBox>(w, "urls").Text = "https://a.example/v1";
-            Ui.Click(w, "Download / Fetch folder");
+            Add(w, "https://a.example/v1");
             await Task.Delay(300);
             Assert.Equal(Ui.Field<NovaLicense>(w, "license").Message, Notice(w));
             Assert.Equal("Queued", Ui.Cells(w, 2)["a.example"]);
@@ -55,7 +53,7 @@ public class WindowTests
     public void RowActionsChangeStates()
     {
         Ui.Reset(Job("done", "Completed", 4), Job("failed", "Failed", 3), Job("paused", "Paused", 2), Job("queued", "Queued", 1));
-        Ui.Run(async w =>
+        Ui.Run(w =>
         {
             string States() => string.Join(" ", Saved().OrderBy(j => j.Name).Select(j => j.State));
             Ui.Select(w, "failed");
@@ -71,7 +69,6 @@ public class WindowTests
             Ui.Click(w, "Remove");
             Ui.Click(w, "Clear completed");
             Assert.Equal(["failed", "queued"], Saved().Select(j => j.Name).OrderBy(n => n));
-            await Task.CompletedTask;
         });
     }
 
@@ -79,14 +76,13 @@ public class WindowTests
     public void FilterAndSearchNarrowTheGrid()
     {
         Ui.Reset(Job("alpha", "Completed"), Job("beta", "Failed"), Job("gamma", "Completed"));
-        Ui.Run(async w =>
+        Ui.Run(w =>
         {
             Assert.Equal("0 active  ·  0 queued  ·  2 completed", Ui.Field<Label>(w, "summary").Text);
             Ui.Field<ComboBox>(w, "filter").SelectedItem = "Completed";
             Assert.Equal(["alpha", "gamma"], Ui.Cells(w, 2).Keys.OrderBy(k => k));
             Ui.Field<TextBox>(w, "search").Text = "GAM";
             Assert.Equal(["gamma"], Ui.Cells(w, 2).Keys);
-            await Task.CompletedTask;
         });
     }
 
@@ -94,18 +90,16 @@ public class WindowTests
     public void PreferencesAreSavedAndReadBack()
     {
         Ui.Reset();
-        Ui.Run(async w =>
+        Ui.Run(w =>
         {
             Ui.Find<NumericUpDown>(w).Value = 7;
             Ui.Find<CheckBox>(w, "Notify when done").Checked = false;
-            await Task.CompletedTask;
         });
         Assert.Equal(7, Storage.Read<Preferences>("preferences.json")!.Concurrent);
-        Ui.Run(async w =>
+        Ui.Run(w =>
         {
             Assert.Equal(7, Ui.Find<NumericUpDown>(w).Value);
             Assert.False(Ui.Find<CheckBox>(w, "Notify when done").Checked);
-            await Task.CompletedTask;
         });
     }
 
@@ -113,11 +107,9 @@ public class WindowTests
     public void ClosingPausesAndSaves()
     {
         Ui.Reset();
-        Ui.Run(async w =>
+        Ui.Run(w =>
         {
-            Ui.Field<TextBox>(w, "urls").Text = "https://a.example/v1 https://b.example/v2";
-            Ui.Click(w, "Download / Fetch folder");
-            await Task.CompletedTask;
+            Add(w, "https://a.example/v1 https://b.example/v2");
         });
         Assert.All(Saved(), j => Assert.Equal(("Paused", "Paused • partial file kept for resume"), (j.State, j.Detail)));
     }

@@ -26,14 +26,14 @@ app.MapPost("/cs", async (HttpRequest request) =>
     if (request.Query["n"] is { Count: 1 } n && n[0] != share.Handle) answer = -9;
     else if (Text("a") == "f") answer = request.Query["n"].Count == 1 ? new { f = share.Nodes.Select(x => x.Listing(share.Handle)) } : -2;
     else if (Text("a") == "g" && (request.Query["n"].Count == 1 ? Text("n") : Text("p")) is { } handle)
-        answer = share.Nodes.FirstOrDefault(x => x.Handle == handle && x.File != null) is { } node
+        answer = share.FileNode(handle) is { } node
             ? new { g = $"https://localhost/dl/{node.Handle}", s = node.Size, at = node.Attributes } : -9;
     return Results.Json(new[] { answer });
 });
 
 // The encrypted body, bytes start to end inclusive.
 app.MapGet("/dl/{handle}/{start:long}-{end:long}", (string handle, long start, long end) =>
-    share.Nodes.FirstOrDefault(x => x.Handle == handle && x.File != null) is not { } node ? Results.NotFound()
+    share.FileNode(handle) is not { } node ? Results.NotFound()
     : start < 0 || end < start || end >= node.Size ? Results.StatusCode(416)
     : Results.Bytes(node.Encrypt(start, end), "application/octet-stream"));
 
@@ -80,6 +80,8 @@ sealed class Share
         do handle = new string(RandomNumberGenerator.GetItems<char>(letters, 8)); while (!Handles.Add(handle));
         return handle;
     }
+
+    public Node? FileNode(string handle) => Nodes.FirstOrDefault(x => x.Handle == handle && x.File != null);
 
     public static string Encode(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
     public static byte[] Ecb(byte[] key, byte[] data) { using var aes = Aes.Create(); aes.Key = key; return aes.EncryptEcb(data, PaddingMode.None); }
