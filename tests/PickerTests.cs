@@ -38,7 +38,7 @@ public class PickerTests(MegaShare mega) : IClassFixture<MegaShare>
                 var picker = await Pick(w, mega.FolderLink);
                 Cell(picker, "OnCellContentClick", "one.mp4");
                 Cell(picker, "OnCellContentClick", "three.mp4");
-                Assert.Equal("Download selected (2)", Ui.Find<Button>(picker, "Download selected (2)").Text);
+                Assert.Equal("Download selected (2)", Ui.Field<Button>(picker, "download").Text);
                 await Close(picker, "Download selected (2)");
                 var jobs = Storage.Read<List<DownloadJob>>("queue.json")!;
                 Assert.Equal(["one.mp4", "three.mp4"], jobs.Select(j => j.Name));

@@ -117,10 +117,11 @@ public class WindowTests
     [Fact]
     public void ShowInFolderSelectsTheFileInExplorer()
     {
-        Ui.Reset(Job("clip", "Completed"));
         var file = Path.Combine(Ui.Data, "my clip.mp4");
+        var job = Job("clip", "Completed");
+        job.FilePath = file;
+        Ui.Reset(job);
         File.WriteAllText(file, "");
-        Storage.Write("queue.json", new[] { Job("clip", "Completed") }.Select(j => { j.FilePath = file; return j; }).ToList());
         Ui.Run(async w =>
         {
             Ui.Select(w, "clip");

@@ -17,7 +17,6 @@ static class Placeholder
     {
         public string PlaceholderText
         {
-            get => box.Controls.OfType<Label>().FirstOrDefault()?.Text ?? "";
             set
             {
                 var hint = new Label { Text = value, AutoSize = true, ForeColor = Color.Gray, BackColor = Color.Transparent, Location = new(1, 1), Cursor = Cursors.IBeam };
