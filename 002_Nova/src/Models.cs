@@ -45,15 +45,15 @@ public static class Formats
         return $"{v:0.##} {units[u]}";
     }
     public static string Eta(double seconds) =>
-        double.IsFinite(seconds) ? TimeSpan.FromSeconds(Math.Max(0, Math.Min(seconds, 86_400 * 1000))).ToString(@"hh\:mm\:ss") : "—";
+        double.IsFinite(seconds) && TimeSpan.FromSeconds(Math.Max(0, Math.Min(seconds, 86_400 * 1000))) is var t ? $@"{(int)t.TotalHours:00}:{t:mm\:ss}" : "—";
     public static List<string> Urls(string text) => System.Text.RegularExpressions.Regex.Split(text.Trim(), @"\s+")
         .Where(s => Uri.TryCreate(s, UriKind.Absolute, out var u) && (u.Scheme == "http" || u.Scheme == "https") && !string.IsNullOrEmpty(u.Host) && u.UserInfo == "").Distinct().ToList();
     public static string SafeName(string name)
     {
         var invalid = "<>:\"/\\|?*";
-        // Control and Windows-invalid characters become '_', and trailing dots are removed.
-        var s = new string(name.Select(c => c < 32 || invalid.Contains(c) ? '_' : c).ToArray()).Trim().TrimEnd('.');
-        if (s.Length > 150) s = s[..150];
+        // Control and Windows-invalid characters become '_', and trailing dots and spaces are removed.
+        var s = new string(name.Select(c => c < 32 || invalid.Contains(c) ? '_' : c).ToArray()).Trim().TrimEnd('.', ' ');
+        if (s.Length > 150) s = s[..150].TrimEnd('.', ' ');
         if (string.IsNullOrEmpty(s)) s = "Download";
         // Windows device names such as CON get a leading underscore.
         if (System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileNameWithoutExtension(s), "^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
