@@ -29,6 +29,7 @@ public sealed class MainWindow:Form {
     readonly NumericUpDown concurrent=new() {Minimum=1,Maximum=50,Width=50};
     readonly CheckBox notifications=new() {Text="Notify when done",AutoSize=true};
     readonly Label destination=Theme.Label("",10,false),summary=Theme.Label("Ready",10,false),notice=Theme.Label("",10,false);
+    readonly ToolTip destinationTip=new();
     readonly NotifyIcon tray=new();
     readonly System.Windows.Forms.Timer timer=new() {Interval=500};
     bool closing;
@@ -153,7 +154,7 @@ public sealed class MainWindow:Form {
 
     void SetDestination() {
         destination.Text="Save to: "+preferences.Folder;
-        new ToolTip().SetToolTip(destination,preferences.Folder);
+        destinationTip.SetToolTip(destination,preferences.Folder);
     }
 
     public void ChooseFolder() => ChooseFolder(this);
