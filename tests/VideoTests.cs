@@ -4,7 +4,7 @@ using System.Net;
 // Downloads as MainWindow.RunAsync makes them after its licence check, from a clip served on 127.0.0.1.
 public class VideoTests
 {
-    internal static readonly string Tools = Path.Combine(Ui.Root, "001_NovaWindows/bin/Debug/net48/Tools");
+    internal static readonly string Tools = Path.Combine(Ui.Root, "NovaWindows/bin/Debug/net48/Tools");
     static readonly byte[] Clip = MakeClip();
     static readonly string Server = Serve();
 
