@@ -121,7 +121,7 @@ public sealed class MainWindow:Form {
         SetDestination();
         // A hand-edited or outdated preference outside the control's 1 to 50 range would throw
         // when assigned, so it is clamped first.
-        concurrent.Value=Math.Clamp(preferences.Concurrent,1,50);
+        concurrent.Value=Math.Clamp(preferences.Concurrent,concurrent.Minimum,concurrent.Maximum);
         concurrent.ValueChanged+=(_,_)=>{preferences.Concurrent=(int)concurrent.Value;Save();Pump();};
         notifications.Checked=preferences.Notifications;
         notifications.CheckedChanged+=(_,_)=>{preferences.Notifications=notifications.Checked;Save();};
